@@ -31,9 +31,10 @@ namespace Dravidor.DalLinq.Tests
             server.Stop();
         }
 
-        static string[] Values(string id, string name, string age, string active, int first)
+        static string[] Values(string id, string name, string age, string active, int first, params string[] version)
         {
-            string[] values = { id, name, age, active, "2026-01-02 03:04:05.670", "9", "66666666-7777-8888-9999-000000000000" };
+            string[] values = new[] { id, name, age, active, "2026-01-02 03:04:05.670" }.Concat(version)
+                .Concat(new[] { "66666666-7777-8888-9999-000000000000" }).ToArray();
             return values.Select((value, i) => "@p" + (first + i) + "=" + value).ToArray();
         }
 
@@ -45,9 +46,10 @@ namespace Dravidor.DalLinq.Tests
             SqlServerStub.Request request = Assert.Single(server.Requests);
             Assert.Equal("RPC", request.Kind);
             Assert.StartsWith(Lines("SET NOCOUNT ON", "INSERT INTO dbo.Person", "(", "Id", ",Name"), request.Text);
-            Assert.Contains(Lines("VALUES", "(", "@p7", ",@p8"), request.Text);
+            Assert.Contains(Lines("VALUES", "(", "@p6", ",@p7"), request.Text);
+            Assert.DoesNotContain("Version", request.Text);
             Assert.Equal(Values("11111111-2222-3333-4444-555555555555", "O'Brien", "NULL", "1", 0)
-                .Concat(Values("aaaaaaaa-2222-3333-4444-555555555555", "Ann", "42", "0", 7)), request.Parameters);
+                .Concat(Values("aaaaaaaa-2222-3333-4444-555555555555", "Ann", "42", "0", 6)), request.Parameters);
         }
 
         [Fact]
@@ -56,26 +58,26 @@ namespace Dravidor.DalLinq.Tests
             db.ExecuteInsertCommand(new List<object>());
             Assert.Empty(server.Requests);
 
-            db.ExecuteInsertCommand(Enumerable.Range(0, 300).Select(i => (object)Person.Sample("P" + i, i)).ToList());
+            db.ExecuteInsertCommand(Enumerable.Range(0, 400).Select(i => (object)Person.Sample("P" + i, i)).ToList());
 
             Assert.Equal(2, server.Requests.Count);
             Assert.All(server.Requests, request => Assert.StartsWith("SET NOCOUNT ON", request.Text));
             Assert.True(server.Requests[0].Parameters.Count <= 2100);
-            Assert.Equal(300 * 7, server.Requests.Sum(request => request.Parameters.Count));
+            Assert.Equal(400 * 6, server.Requests.Sum(request => request.Parameters.Count));
             Assert.Equal("@p0=11111111-2222-3333-4444-555555555555", server.Requests[1].Parameters[0]);
-            Assert.Equal(Enumerable.Range(0, 300).Select(i => "=P" + i), server.Requests.SelectMany(request => request.Parameters)
+            Assert.Equal(Enumerable.Range(0, 400).Select(i => "=P" + i), server.Requests.SelectMany(request => request.Parameters)
                 .Where(parameter => parameter.Contains("=P")).Select(parameter => parameter.Substring(parameter.IndexOf('='))));
         }
 
         [Fact]
-        public void ExecuteUpdateCommand_SetsTheColumnsWhereThePrimaryKeyIs()
+        public void ExecuteUpdateCommand_SetsTheColumnsWhereThePrimaryKeyAndVersionAre()
         {
             db.ExecuteUpdateCommand(new List<object> { first });
 
             SqlServerStub.Request request = Assert.Single(server.Requests);
             Assert.Equal(Lines("SET NOCOUNT ON", "UPDATE dbo.Person", "SET", "Name = @p1", ",Age = @p2", ",Active = @p3", ",Created = @p4",
-                ",Version = @p5", ",TeamId = @p6", "WHERE", "Id = @p0", ""), request.Text);
-            Assert.Equal(Values("11111111-2222-3333-4444-555555555555", "O'Brien", "NULL", "1", 0), request.Parameters);
+                ",TeamId = @p6", "WHERE", "Id = @p0", "AND Version = @p5", ""), request.Text);
+            Assert.Equal(Values("11111111-2222-3333-4444-555555555555", "O'Brien", "NULL", "1", 0, "9"), request.Parameters);
         }
 
         [Fact]

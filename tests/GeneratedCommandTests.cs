@@ -12,11 +12,13 @@ namespace Dravidor.DalLinq.Tests
         readonly Person person = Person.Sample("O'Brien", null);
 
         [Fact]
-        public void GenerateInsertCommand_EscapesQuotesWritesNullsAndSkipsAssociations()
+        public void GenerateInsertCommand_EscapesQuotesWritesNullsAndSkipsAssociationsAndGeneratedColumns()
         {
-            Assert.Equal(Lines("INSERT INTO dbo.Person", "(", "Id", ",Name", ",Age", ",Active", ",Created", ",Version", ",TeamId", ")",
-                "VALUES", "(", "'11111111-2222-3333-4444-555555555555'", ",'O''Brien'", ",NULL", ",1", ",'2026-01-02T03:04:05.670'", ",9",
+            Assert.Equal(Lines("INSERT INTO dbo.Person", "(", "Id", ",Name", ",Age", ",Active", ",Created", ",TeamId", ")",
+                "VALUES", "(", "'11111111-2222-3333-4444-555555555555'", ",'O''Brien'", ",NULL", ",1", ",'2026-01-02T03:04:05.670'",
                 ",'66666666-7777-8888-9999-000000000000'", ")", "", ""), db.GenerateInsertCommand(person));
+            Assert.Equal(Lines("INSERT INTO dbo.Team", "(", "Id", ")", "VALUES", "(", "'66666666-7777-8888-9999-000000000000'", ")", "", ""),
+                db.GenerateInsertCommand(new Team { Id = person.TeamId, Number = 4 }));
         }
 
         [Fact]

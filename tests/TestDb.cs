@@ -10,6 +10,8 @@ namespace Dravidor.DalLinq.Tests
     {
         [Column(IsPrimaryKey = true)]
         public Guid Id { get; set; }
+        [Column(IsDbGenerated = true)]
+        public int Number { get; set; }
     }
 
     [Table(Name = "dbo.Person")]

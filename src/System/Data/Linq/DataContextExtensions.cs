@@ -40,7 +40,7 @@ namespace System.Data.Linq
             bool isFirst = true;
             foreach (MetaDataMember metaDataMember in metaType.DataMembers)
             {
-                if (metaDataMember.IsAssociation)
+                if (metaDataMember.IsAssociation || metaDataMember.IsDbGenerated || metaDataMember.IsVersion)
                     continue;
 
                 if (isFirst)
@@ -121,7 +121,7 @@ namespace System.Data.Linq
                 bool isFirst = true;
                 foreach (MetaDataMember metaDataMember in metaType.DataMembers)
                 {
-                    if (metaDataMember.IsAssociation)
+                    if (metaDataMember.IsAssociation || metaDataMember.IsDbGenerated || metaDataMember.IsVersion)
                         continue;
 
                     if (isFirst)
@@ -284,7 +284,7 @@ namespace System.Data.Linq
                         continue;
 
                     StringBuilder stringBuilder;
-                    if (metaDataMember.IsPrimaryKey)
+                    if (metaDataMember.IsPrimaryKey || metaDataMember.IsVersion)
                     {
                         stringBuilder = whereClause;
                         if (isFirstPK)
