@@ -1,5 +1,6 @@
 using System;
 using System.Data.Linq;
+using System.Globalization;
 using Dravidor.Business;
 using Xunit;
 using static Dravidor.DalLinq.Tests.TestDb;
@@ -35,6 +36,19 @@ namespace Dravidor.DalLinq.Tests
             Assert.Equal("DELETE FROM dbo.Person WHERE Id = '11111111-2222-3333-4444-555555555555'", db.GenerateDeleteCommand<Person, Guid>(person.Id));
             Assert.Equal("EXEC dbo.Archive '2026-01-02T03:04:05.67',5,'it''s'" + Environment.NewLine,
                 db.GenerateStoredProcedureCommand("dbo.Archive", new DateTime2(person.Created, DateTime2Precision.Milliseconds10), 5, "it's"));
+
+            CultureInfo culture = CultureInfo.CurrentCulture;
+            try
+            {
+                CultureInfo.CurrentCulture = new CultureInfo("de-DE");
+                Assert.Equal("EXEC dbo.Archive 1.5,2.25,NULL,0x01AB,5" + Environment.NewLine,
+                    db.GenerateStoredProcedureCommand("dbo.Archive", 1.5m, 2.25, null, new byte[] { 1, 171 }, DayOfWeek.Friday));
+            }
+            finally
+            {
+                CultureInfo.CurrentCulture = culture;
+            }
+            Assert.Throws<NotSupportedException>(() => db.GenerateStoredProcedureCommand("dbo.Archive", TimeSpan.Zero));
         }
 
         [Theory]

@@ -1,6 +1,7 @@
 using System.Collections.Generic;
 using System.Data;
 using System.Data.SqlClient;
+using System.Globalization;
 using System.Linq;
 using System.Data.Linq.Mapping;
 using System.Text;
@@ -384,7 +385,7 @@ namespace System.Data.Linq
                 else
                     command.Append(",");
 
-                AppendUnboxedValue(command, parameter, parameter.GetType(),null);
+                AppendUnboxedValue(command, parameter, parameter?.GetType(),null);
             }
 
             command.AppendLine();
@@ -437,11 +438,11 @@ namespace System.Data.Linq
                 builder.Append(ToSqlDateTime(date.DateTime, DateTime2Helper.ToDbType(date.Precision)));
             }
             else if (type == typeof(decimal))
-                builder.Append((decimal)obj);
+                builder.Append(((decimal)obj).ToString(CultureInfo.InvariantCulture));
             else if (type == typeof(double))
-                builder.Append((double)obj);
+                builder.Append(((double)obj).ToString(CultureInfo.InvariantCulture));
             else if (type == typeof(float))
-                builder.Append((float)obj);
+                builder.Append(((float)obj).ToString(CultureInfo.InvariantCulture));
             else if (type == typeof(Guid))
             {
                 builder.Append("'");
@@ -496,10 +497,16 @@ namespace System.Data.Linq
             else if (type == typeof(char?))
             {
                 char? nullable = (char?)obj;
-                builder.Append("'");
                 if (nullable.HasValue)
+                {
+                    builder.Append("'");
                     builder.Append(EscapeSingleQuotes(nullable.Value.ToString()));
-                builder.Append("'");
+                    builder.Append("'");
+                }
+                else
+                {
+                    builder.Append(NULL);
+                }
             }
             else if (type == typeof(DateTime?))
             {
@@ -513,7 +520,7 @@ namespace System.Data.Linq
             {
                 decimal? nullable = (decimal?)obj;
                 if (nullable.HasValue)
-                    builder.Append(nullable.Value);
+                    builder.Append(nullable.Value.ToString(CultureInfo.InvariantCulture));
                 else
                     builder.Append(NULL);
             }
@@ -521,7 +528,7 @@ namespace System.Data.Linq
             {
                 double? nullable = (double?)obj;
                 if (nullable.HasValue)
-                    builder.Append(nullable.Value);
+                    builder.Append(nullable.Value.ToString(CultureInfo.InvariantCulture));
                 else
                     builder.Append(NULL);
             }
@@ -529,7 +536,7 @@ namespace System.Data.Linq
             {
                 float? nullable = (float?)obj;
                 if (nullable.HasValue)
-                    builder.Append(nullable.Value);
+                    builder.Append(nullable.Value.ToString(CultureInfo.InvariantCulture));
                 else
                     builder.Append(NULL);
             }
@@ -603,9 +610,21 @@ namespace System.Data.Linq
                 else
                     builder.Append(NULL);
             }
-            else
+            else if (obj is byte[] || obj is Binary)
+            {
+                byte[] bytes = obj is Binary ? ((Binary)obj).ToArray() : (byte[])obj;
+                builder.Append("0x");
+                builder.Append(BitConverter.ToString(bytes).Replace("-", string.Empty));
+            }
+            else if (obj is Enum)
+                builder.Append(((Enum)obj).ToString("D"));
+            else if (obj == null)
             {
                 builder.Append(NULL);
+            }
+            else
+            {
+                throw new NotSupportedException("A value of type " + type + " cannot be written as SQL.");
             }
         }
 
@@ -642,7 +661,7 @@ namespace System.Data.Linq
                 }
             }
 
-            return "'" + value.ToString("yyyy-MM-ddTHH:mm:ss.fff") + "'";
+            return "'" + value.ToString("yyyy-MM-ddTHH:mm:ss.fff", CultureInfo.InvariantCulture) + "'";
         }
 
         public static string EscapeSingleQuotes(string value)
