@@ -20,23 +20,22 @@ namespace Dravidor.DalLinq
                 return guidGroups;
             }
 
-            List<Guid[]> guidGroupsMoreThan1000 = new List<Guid[]>();
+            List<Guid[]> splitGuidGroups = new List<Guid[]>();
             List<Guid> currentGuidGroup = new List<Guid>();
             for (int i = 0; i < guids.Length; i++)
             {
-                Guid guid = guids[i];
-                currentGuidGroup.Add(guid);
+                currentGuidGroup.Add(guids[i]);
                 if (currentGuidGroup.Count >= 2000)
                 {
-                    guidGroupsMoreThan1000.Add(currentGuidGroup.ToArray());
+                    splitGuidGroups.Add(currentGuidGroup.ToArray());
                     currentGuidGroup.Clear();
                 }
             }
 
             if(currentGuidGroup.Count > 0)
-                guidGroupsMoreThan1000.Add(currentGuidGroup.ToArray());
+                splitGuidGroups.Add(currentGuidGroup.ToArray());
 
-            return guidGroupsMoreThan1000;
+            return splitGuidGroups;
         }
     }
 }
