@@ -67,8 +67,7 @@ namespace System.Data.Linq
             values.AppendLine(")");
             fields.AppendLine(values.ToString());
 
-            string value = fields.ToString();
-            return value;
+            return fields.ToString();
         }
 
         public static void ExecuteInsertCommand(this DataContext db, IList<object> datas)
@@ -227,8 +226,7 @@ namespace System.Data.Linq
             command.Append(whereClause.ToString());
 
             // Return the contents of the StringBuilder object as an update command
-            string value = command.ToString();
-            return value;
+            return command.ToString();
         }
 
         public static void ExecuteUpdateCommand(this DataContext db, IList<object> datas)
@@ -344,8 +342,7 @@ namespace System.Data.Linq
             command.Append(" = ");
             AppendUnboxedValue(command, primaryKey, typeof(P),dbType);
 
-            string value = command.ToString();
-            return value;
+            return command.ToString();
         }
 
         public static void DeleteByPK<T, P>(this DataContext db, P primaryKey)
@@ -390,8 +387,7 @@ namespace System.Data.Linq
 
             command.AppendLine();
 
-            string value = command.ToString();
-            return value;
+            return command.ToString();
         }
 
         public static string[] GetTableNames(this DataContext db)
@@ -666,8 +662,7 @@ namespace System.Data.Linq
 
         public static string EscapeSingleQuotes(string value)
         {
-            string s = value.Replace("'", "''");
-            return s;
+            return value.Replace("'", "''");
         }
 
         public class TableDefinition
