@@ -374,11 +374,11 @@ namespace System.Data.Linq
             command.Append(storedProcedure);
             command.Append(" ");
 
-            bool appendSeperator = true;
+            bool isFirst = true;
             foreach (object parameter in parameters)
             {
-                if (appendSeperator)
-                    appendSeperator = false;
+                if (isFirst)
+                    isFirst = false;
                 else
                     command.Append(",");
 
