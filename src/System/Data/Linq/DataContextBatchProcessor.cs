@@ -61,7 +61,7 @@ namespace System.Data.Linq
 
             if (CommandBuilder.Length > 0)
             {
-                CommandBuilder.Insert(0, "SET NOCOUNT ON" + Environment.NewLine);
+                CommandBuilder.Insert(0, DataContextExtensions.SET_NOCOUNT_ON + Environment.NewLine);
                 DataContext.ExecuteCommand(CommandBuilder.ToString());
             }
 
